@@ -1,0 +1,12 @@
+using System.Windows;
+
+namespace SyraTo
+{
+    public partial class App : Application
+    {
+        public App()
+        {
+
+        }
+    }
+}
