@@ -35,8 +35,6 @@ namespace SyraTo
             InitializeComponent();
 
             Loaded += async (_, _) => await LoadProject();
-
-            CloseButton.Click += (_, _) => Close();
         }
 
         private void CloseButton_Click(object sender, RoutedEventArgs e)
@@ -106,7 +104,7 @@ namespace SyraTo
         {
             try
             {
-                string fileName = Path.GetFileName(Environment.GetCommandLineArgs()[0]);
+                string fileName = Path.GetFileName(Environment.ProcessPath);
                 string key = "installer=id-";
                 int start = fileName.IndexOf(key);
                 if (start != -1)
