@@ -57,7 +57,8 @@ namespace SyraTo
             try
             {
                 using HttpClient client = new();
-                string url = "https://projects.example/get-project/" + projectId;
+                string server = Environment.GetEnvironmentVariable("SYRATO_SERVER") ?? "https://projects.example";
+                string url = server + "/get-project/" + projectId;
                 string json = await client.GetStringAsync(url);
                 ProjectResponse response = System.Text.Json.JsonSerializer.Deserialize<ProjectResponse>(json);
                 if (response?.success == true)
