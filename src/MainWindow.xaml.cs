@@ -233,7 +233,7 @@ namespace SyraTo
 
                 using HttpClient client = new();
                 using (HttpResponseMessage response = await client.GetAsync(downloadUrl, HttpCompletionOption.ResponseHeadersRead, cancelSource.Token))
-                using (Stream stream = await response.Content.ReadAsStreamAsync())
+                using (Stream stream = await response.EnsureSuccessStatusCode().Content.ReadAsStreamAsync())
                 using (FileStream file = new FileStream(filePath, FileMode.Create))
                 {
                     long total = response.Content.Headers.ContentLength ?? 1;
